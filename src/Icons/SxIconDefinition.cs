@@ -1,0 +1,23 @@
+namespace BrinoRex.Core.Icons
+{
+    public enum SxIconLicenseTier
+    {
+        Free,
+        Pro,
+        Custom,
+    }
+
+    /// <summary>
+    /// Missing is a member of the enum itself, so code that switches on the renderer must handle it
+    /// as a case too.
+    /// </summary>
+    public enum SxIconRenderer
+    {
+        CssFont,
+        Lucide,
+        SvgSprite,
+        InlineSvg,
+        Image,
+        Missing,
+    }
+}

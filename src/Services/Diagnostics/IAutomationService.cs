@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using BrinoRex.Services;
+using Microsoft.Extensions.DependencyInjection;
+using UnattendedSafe = BrinoRex.Core.Services.Diagnostics.UnattendedSafeHandlers;
+
+namespace BrinoRex.Core.Services.Diagnostics;
+
+public interface IAutomationService
+{
+    /// <summary>
+    /// Actions are keyed by id, and InvokeAsync looks them up by that id.
+    /// </summary>
+    void RegisterAction(string id, string name, Func<Dictionary<string, object>, Task> handler, string? description = null);
+
+    IReadOnlyList<AutomationActionInfo> GetActions();
+
+    /// <summary>
+    /// A null args value passes no arguments to the handler.
+    /// </summary>
+    Task InvokeAsync(string actionId, Dictionary<string, object>? args = null);
+
+    bool IsRecording { get; }
+
+    void StartRecording();
+
+    /// <summary>
+    /// Ends recording and returns the actions captured since StartRecording.
+    /// </summary>
+    IReadOnlyList<RecordedAction> StopRecording();
+
+    /// <summary>
+    /// Replays the actions in the order they are listed.
+    /// </summary>
+    Task PlaybackAsync(IReadOnlyList<RecordedAction> actions);
+}

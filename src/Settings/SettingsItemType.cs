@@ -1,0 +1,10 @@
+namespace BrinoRex.Core.Settings;
+
+public enum SettingsItemType
+{
+    Toggle,
+    Action,
+    Select,
+    Navigation,
+    Custom
+}

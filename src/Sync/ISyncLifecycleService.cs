@@ -1,0 +1,9 @@
+namespace BrinoRex.Core.Sync;
+
+public interface ISyncLifecycleService : IDisposable
+{
+    /// <summary>
+    /// Hooks lifecycle events. Dispose unhooks them.
+    /// </summary>
+    void Initialize();
+}

@@ -1,0 +1,9 @@
+namespace BrinoRex.Core.Sync;
+
+public enum SyncLifecycleEventType
+{
+    Started,
+    Resumed,
+    Sleeping,
+    PageClosing
+}

@@ -20,4 +20,14 @@ namespace BrinoRex.Core.Icons
         Image,
         Missing,
     }
+
+    /// <summary>
+    /// One icon of a provider's catalog and the styles it exists in.
+    /// </summary>
+    public sealed record SxIconDefinition
+    {
+        public string Name { get; init; } = "";
+        public string? AssetPath { get; init; }
+        public IReadOnlyList<string> StyleIds { get; init; } = [];
+    }
 }

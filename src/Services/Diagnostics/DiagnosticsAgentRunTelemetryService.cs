@@ -1,5 +1,3 @@
-using BrinoRex.Core.Models.Diagnostics;
-
 namespace BrinoRex.Core.Services.Diagnostics;
 
 /// <summary>
@@ -135,12 +133,12 @@ public sealed class DiagnosticsAgentRunTelemetryService : IDiagnosticsAgentRunTe
                 .Take(limit)
                 .ToArray();
 
-            // TotalRecordCount counts every stored record, not just those that matched the filters
+            // TotalStored counts every stored record, not just those that matched the filters
             // or fit within the limit.
             return new DiagnosticsAgentRunTelemetryQueryResult(
                 Succeeded: true,
                 Records: rows,
-                TotalRecordCount: _records.Count);
+                TotalStored: _records.Count);
         }
     }
 

@@ -350,8 +350,8 @@ public sealed class DiagnosticsOperationAuditService : IDiagnosticsOperationAudi
                 _ => BrinoRexNotificationSeverity.Critical,
             },
             Attention = status == "succeeded"
-                ? BrinoRexNotificationAttention.None
-                : BrinoRexNotificationAttention.Act,
+                ? BrinoRexNotificationAttention.Passive
+                : BrinoRexNotificationAttention.Prominent,
             Priority = status == "succeeded" ? 20 : 80,
             DeduplicationKey = "diagnostics-operation:" + run.Id,
         }, cancellationToken).ConfigureAwait(false);
@@ -411,31 +411,34 @@ public sealed class DiagnosticsOperationAuditService : IDiagnosticsOperationAudi
             "succeeded",
             StringComparison.OrdinalIgnoreCase);
         _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-            CorrelationId: record.CorrelationId,
+            RunId: record.CorrelationId,
             Source: record.Source,
-            Kind: "diagnostics-operation",
-            PromptSummary: record.PromptSummary,
-            TargetRoute: record.TargetRoute,
-            ProviderMetadata: details,
-            Entries: new[]
+            UserGoal: record.PromptSummary,
+            Route: record.TargetRoute,
+            Metrics: details,
+            Advisories: new[]
             {
                 new DiagnosticsAdvisoryEntry(
                     Id: "diagnostics-operation:" + record.Id,
-                    RecordedAtUtc: record.CompletedAtUtc,
-                    Kind: succeeded ? "diagnostics-operation.completed" : "diagnostics-operation.failed",
+                    TimestampUtc: record.CompletedAtUtc,
+                    Code: succeeded ? "diagnostics-operation.completed" : "diagnostics-operation.failed",
                     Severity: succeeded ? "info" : "warning",
                     Category: succeeded ? "ai-operation-audit" : "ai-operation-failure",
                     Scope: "global",
-                    ObservedBehavior: record.Summary,
-                    ExpectedBehavior: succeeded
+                    Title: record.Summary,
+                    Need: succeeded
                         ? "Keep AI diagnostics operations auditable after completion without blocking the user's view."
                         : "Capture failed AI diagnostics operations as reproducible developer feedback.",
-                    SuggestedCorrection: succeeded
+                    Recommendation: succeeded
                         ? "Use /api/diag/ai-operation-notifications to inspect the active notification record and audit history."
                         : "Query /api/diag/ai-operation-notifications and /api/diag/advisories?category=ai-operation-failure, then improve the missing route, target metadata, typed action, verifier, or model routing contract shown in evidence.",
                     Evidence: details,
-                    ObservationSurface: "virtual-input",
-                    CommandKind: "completion")
+                    Tags: new Dictionary<string, string>
+                    {
+                        ["kind"] = "diagnostics-operation",
+                        ["observationSurface"] = "virtual-input",
+                        ["commandKind"] = "completion",
+                    })
             }));
     }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BrinoRex.Services;
 using Microsoft.Extensions.DependencyInjection;
-using UnattendedSafe = BrinoRex.Core.Services.Diagnostics.UnattendedSafeHandlers;
 
 namespace BrinoRex.Core.Services.Diagnostics;
 

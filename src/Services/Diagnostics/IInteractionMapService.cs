@@ -1,11 +1,6 @@
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using BrinoRex.AI.Resources;
-using BrinoRex.Core.ErrorPages;
-using BrinoRex.Core.Services.Diagnostics.InteractionMoves;
-using BrinoRex.Extensions;
-using BrinoRex.Metadata;
 
 namespace BrinoRex.Core.Services.Diagnostics;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BrinoRex.Services;
-using BrinoRex.Core.Services.Diagnostics.UnattendedSafeHandlers;
 
 namespace BrinoRex.Core.Services.Diagnostics;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using BrinoRex.Core.Services.Diagnostics.UnattendedSafeHandlers;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.Core.Services.Diagnostics;

@@ -1,5 +1,3 @@
-using BrinoRex.Core.Services.Capabilities;
-
 namespace BrinoRex.Core.Services.Diagnostics;
 
 public record VirtualInputTargetRect(double X, double Y, double Width, double Height);

@@ -1,7 +1,5 @@
 using System.Text.Json;
 
-using BrinoRex.Core.Abstractions.Base;
-
 namespace BrinoRex.Core.Services.Diagnostics;
 
 /// <summary>

@@ -119,3 +119,13 @@ public static class VisualRecordingFormats
     public const string Apng = "apng";
     public const string Mp4 = "mp4";
 }
+
+/// <summary>
+/// One collected log line; TimestampUtc is stamped by the collector.
+/// </summary>
+public record LogEntry(
+    DateTime TimestampUtc,
+    LogSeverity Severity,
+    string Message,
+    string? Source = null,
+    string? StackTrace = null);

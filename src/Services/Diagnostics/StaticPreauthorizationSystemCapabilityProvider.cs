@@ -53,7 +53,7 @@ public class StaticPreauthorizationSystemCapabilityProvider : ISystemCapabilityP
             FakeAvailable: true));
 
     /// <summary>
-    /// Handled is always false. The error code is "denied" only when the status is Denied, and
+    /// Succeeded is always false. The error code is "denied" only when the status is Denied, and
     /// otherwise it is preauthorization-required.
     /// </summary>
     public ValueTask<SystemCapabilityInvocationResult> InvokeAsync(
@@ -61,10 +61,10 @@ public class StaticPreauthorizationSystemCapabilityProvider : ISystemCapabilityP
         SystemCapabilityContext context,
         CancellationToken cancellationToken = default)
         => ValueTask.FromResult(new SystemCapabilityInvocationResult(
-            Handled: false,
+            Succeeded: false,
             capabilityId,
             SystemCapabilityProviderKind.Preauthorized,
-            Output: null,
+            Value: null,
             diagnostics,
             ErrorCode: status == SystemCapabilityStatus.Denied ? "system-capability-denied" : "system-capability-preauthorization-required"));
 }

@@ -1,0 +1,6 @@
+namespace BrinoRex.Core.Services.Diagnostics;
+
+/// <summary>
+/// One of the VisualCaptureModes and whether this platform supports it.
+/// </summary>
+public record VisualCaptureModeInfo(string Mode, bool IsSupported, string? Reason = null);

@@ -12,4 +12,5 @@ public sealed record DiagnosticsAssistantSubmitRequest(
     string? RoutePolicy = null,
     string? RouteSessionId = null,
     bool ForceDiagnosticsOperator = false,
-    bool UsePathCache = true);
+    bool UsePathCache = true,
+    bool RequireRuntimeAttestation = false);

@@ -15,3 +15,10 @@ public sealed record DiagnosticsOperationNotificationActionDescriptor(
     string Action,
     string TargetId,
     string Description);
+
+public sealed record DiagnosticsOperationNotificationDismissRequest(
+    string? RecordId = null,
+    string? DismissedBy = null,
+    bool MarkRead = true);
+
+public sealed record DiagnosticsOperationNotificationMarkReadRequest(string? RecordId = null);

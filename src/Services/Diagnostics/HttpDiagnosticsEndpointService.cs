@@ -295,6 +295,7 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
             {
                 var request = await ReadJsonBodyAsync<VisualScreenshotRequest>(context.Request).ConfigureAwait(false) ?? new VisualScreenshotRequest();
                 var result = await _visualDiagnostics.CaptureScreenshotAsync(request).ConfigureAwait(false);
+                RememberArtifact(result.FilePath, result.ContentType);
                 context.Response.StatusCode = result.Succeeded ? 200 : 400;
                 await JsonSerializer.SerializeAsync(context.Response.OutputStream, result, JsonOptions);
             }
@@ -317,6 +318,7 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
                 }
 
                 var result = await _visualDiagnostics.StopRecordingAsync(request).ConfigureAwait(false);
+                RememberArtifacts(result);
                 context.Response.StatusCode = result.Succeeded ? 200 : 400;
                 await JsonSerializer.SerializeAsync(context.Response.OutputStream, result, JsonOptions);
             }
@@ -454,7 +456,7 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
                 }
 
                 var (result, error) = await AwaitWebViewDiagnosticsAsync(
-                    cancellationToken => _navigation.OpenAsync(request, cancellationToken),
+                    cancellationToken => _navigation.NavigateAsync(request, cancellationToken),
                     "diagnostics navigation");
                 if (error is not null)
                 {
@@ -522,7 +524,7 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
                 await WriteAgentObjectResponseAsync(context,
                     cancellationToken => _agentObjects is null
                         ? Task.FromResult(DiagnosticsAgentObjectResult.Failed("AI-native object diagnostics are not available"))
-                        : _agentObjects.FindAsync(request, cancellationToken),
+                        : _agentObjects.FindObjectAsync(request, cancellationToken),
                     _agentObjects is null ? HttpStatusCode.ServiceUnavailable : HttpStatusCode.BadRequest);
                 return;
             }

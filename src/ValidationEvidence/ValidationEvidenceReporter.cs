@@ -199,8 +199,9 @@ public sealed class ValidationEvidenceReporter : IValidationEvidenceReporter, ID
     {
         var now = UtcNow;
         var ack = result.TransportSucceeded ? result.Ack : null;
-        var done = new HashSet<string>((ack?.AcceptedEvidenceIds ?? []).Concat(ack?.DuplicateEvidenceIds ?? []), StringComparer.Ordinal);
-        var rejected = (ack?.Rejected ?? []).ToDictionary(item => item.EvidenceId, item => item.Reason, StringComparer.Ordinal);
+        var ids = batch.Select(item => item.Envelope.EvidenceId).ToHashSet(StringComparer.Ordinal);
+        var done = (ack?.AcceptedEvidenceIds ?? []).Concat(ack?.DuplicateEvidenceIds ?? []).Where(ids.Contains).ToHashSet(StringComparer.Ordinal);
+        var rejected = (ack?.Rejected ?? []).Where(item => ids.Contains(item.EvidenceId)).DistinctBy(item => item.EvidenceId).ToDictionary(item => item.EvidenceId, item => item.Reason, StringComparer.Ordinal);
         var failureReason = ack is null
             ? result.FailureReason ?? "Upload failed."
             : rejected.Count == 0 ? null : string.Join("; ", rejected.Select(item => $"{item.Key}: {item.Value}"));

@@ -155,26 +155,29 @@ public sealed class DiagnosticsTestSessionService : IDiagnosticsTestSessionServi
     public DiagnosticsTestSessionConfigureCapabilitiesResult ConfigureCapabilities(DiagnosticsTestSessionConfigureCapabilitiesRequest request)
     {
         request ??= new DiagnosticsTestSessionConfigureCapabilitiesRequest();
+        var requested = (request.Overrides ?? [])
+            .Where(entry => !string.IsNullOrWhiteSpace(entry?.Capability))
+            .Select(entry => entry with { Capability = entry.Capability.Trim() })
+            .ToArray();
         DiagnosticsTestSessionSnapshot session;
         lock (_gate)
         {
-            var active = _session is { EndedAtUtc: null } ? _session : null;
+            var active = ActiveSession;
             if ((active is null ? "No test session is active." : SessionMismatch(request.SessionId, active)) is { } error)
             {
                 return new DiagnosticsTestSessionConfigureCapabilitiesResult(false, active, Error: error);
             }
 
             var overrides = active!.Overrides
-                .Concat((request.Overrides ?? []).Where(entry => !string.IsNullOrWhiteSpace(entry?.Capability)).Select(entry => entry with { Capability = entry.Capability.Trim() }))
+                .Concat(requested)
                 .GroupBy(entry => entry.Capability, StringComparer.Ordinal)
                 .Select(group => group.Last())
                 .ToArray();
             session = _session = active with { Overrides = overrides };
         }
 
-        var decisions = (request.Overrides ?? [])
-            .Where(entry => !string.IsNullOrWhiteSpace(entry?.Capability))
-            .Select(entry => entry.Capability.Trim())
+        var decisions = requested
+            .Select(entry => entry.Capability)
             .Distinct(StringComparer.Ordinal)
             .Select(id => Decide(Describe(id, session), session))
             .ToArray();
@@ -189,7 +192,7 @@ public sealed class DiagnosticsTestSessionService : IDiagnosticsTestSessionServi
     {
         lock (_gate)
         {
-            var active = _session is { EndedAtUtc: null } ? _session : null;
+            var active = ActiveSession;
             if ((active is null ? "No test session is active." : SessionMismatch(sessionId, active)) is { } error)
             {
                 return new DiagnosticsTestSessionEndResult(false, _session, error);
@@ -381,7 +384,7 @@ public sealed class DiagnosticsTestSessionService : IDiagnosticsTestSessionServi
     {
         lock (_gate)
         {
-            if (_session is not { EndedAtUtc: null } session)
+            if (ActiveSession is not { } session)
             {
                 return null;
             }

@@ -417,10 +417,12 @@ public partial class HttpDiagnosticsEndpointService
         request with
         {
             Type = request.TypeOrDefault(),
-            Target = (request.Target ?? new VirtualInputTarget()) with { Kind = (request.Target ?? new VirtualInputTarget()).KindOrDefault() },
-            From = request.From is null ? null : request.From with { Kind = request.From.KindOrDefault() },
-            To = request.To is null ? null : request.To with { Kind = request.To.KindOrDefault() },
+            Target = WithKind(request.Target ?? new VirtualInputTarget()),
+            From = WithKind(request.From),
+            To = WithKind(request.To),
         };
+
+    private static VirtualInputTarget? WithKind(VirtualInputTarget? target) => target is null ? null : target with { Kind = target.KindOrDefault() };
 
     /// <summary>
     /// Each action takes the sequence's visual and caption settings where it has none of its own.
@@ -481,11 +483,7 @@ public partial class HttpDiagnosticsEndpointService
     private static IReadOnlyList<DiagnosticsOperationAuditStep> CreateOperationSteps(
         VirtualInputSequenceRequest request,
         VirtualInputSequenceResult result) =>
-        [.. result.Results.Select((actionResult, index) => CreateOperationStep(
-            index < request.Actions.Count ? request.Actions[index] : new VirtualInputActionRequest(actionResult.ActionType),
-            actionResult,
-            index,
-            "/api/diag/input/sequence"))];
+        [.. request.Actions.Zip(result.Results).Select((pair, index) => CreateOperationStep(pair.First, pair.Second, index, "/api/diag/input/sequence"))];
 
     private static string ResolveSequenceOperationStatus(VirtualInputSequenceResult result)
     {

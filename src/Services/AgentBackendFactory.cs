@@ -651,7 +651,7 @@ public sealed class AgentBackendFactory(
         {
             if (TryResolveCliProvider(provider, strategy, attempts) is { } cli)
             {
-                return new AgentBackendResolution(cli, attempts);
+                return new AgentBackendResolution(cli with { ModelId = modelId }, attempts);
             }
 
             // The handoff always succeeds, so this point is reached only when the runtime is

@@ -30,9 +30,9 @@ public sealed class ApplePersonalVoiceAvailabilityProvider : IBrinoRexPlatformAI
             DeveloperMessage = "Provider spike only; production support must preserve the system consent and accessibility boundary.",
         };
 #elif ANDROID
-        return Unsupported("android", "Apple Personal Voice is not available on Android.");
+        return Unsupported("apple-personal-voice", "Apple Personal Voice is not available on Android.");
 #else
-        return Unsupported("desktop", "Apple Personal Voice is not available on this platform.");
+        return Unsupported("apple-personal-voice", "Apple Personal Voice is not available on this platform.");
 #endif
     }
 

@@ -126,7 +126,6 @@ public sealed class MauiDictationService : NSObject, IDictationService, IDictati
         lock (_syncRoot)
         {
             completion = _completion;
-            transcript = _latestTranscript;
             audioEngine = _audioEngine;
             request = _recognitionRequest;
         }
@@ -140,7 +139,13 @@ public sealed class MauiDictationService : NSObject, IDictationService, IDictati
 
         if (await Task.WhenAny(completion.Task, Task.Delay(TimeSpan.FromSeconds(2))) != completion.Task)
         {
-            completion.TrySetResult(transcript!);
+            // Read after the wait, so words recognized during it are kept.
+            lock (_syncRoot)
+            {
+                transcript = _latestTranscript;
+            }
+
+            completion.TrySetResult(transcript ?? string.Empty);
         }
 
         CleanupSession(cancelTask: true);
@@ -659,5 +664,11 @@ public sealed class MauiDictationService : NSObject, IDictationService, IDictati
         request?.Dispose();
         task?.Dispose();
         audioEngine?.Dispose();
+
+        // Releases the session that ConfigureAudioSession activated; the next dictation activates it again.
+        if (audioEngine != null)
+        {
+            AVAudioSession.SharedInstance().SetActive(false, AVAudioSessionSetActiveOptions.NotifyOthersOnDeactivation, out _);
+        }
     }
 }

@@ -98,19 +98,15 @@ public sealed class DictationStreamingSpeechRecognizer : IStreamingSpeechRecogni
             SingleWriter = false
         });
 
-        var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // Dictation starts here, before the session is returned to the caller.
-        var completion = RunDictationAsync(options, channel, linkedCts.Token);
+        var completion = RunDictationAsync(options, channel, cancellationToken);
 
         var session = new SpeechRecognitionSession(
             channel.Reader.ReadAllAsync(cancellationToken),
             completion,
-            async () =>
-            {
-                // Cancel first so callbacks stop writing, then ask the service to stop.
-                linkedCts.Cancel();
-                await _dictationService.StopAsync().ConfigureAwait(false);
-            });
+            // Stopping the service lets DictateAsync return the final transcript; only the
+            // caller's token cancels it.
+            () => new ValueTask(_dictationService.StopAsync()));
 
         return new ValueTask<SpeechRecognitionSession>(session);
     }
@@ -144,7 +140,7 @@ public sealed class DictationStreamingSpeechRecognizer : IStreamingSpeechRecogni
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // A stop or caller cancellation makes Completion resolve to null instead of faulting.
+            // Caller cancellation makes Completion resolve to null instead of faulting.
             // Any other exception faults Completion.
             return null!;
         }

@@ -27,6 +27,12 @@ public sealed class TtsServiceTextToSpeechRenderer : ITextToSpeechRenderer
             return new TextToSpeechResult(ProviderId, IsLocal: true, WasPlayed: false);
         }
 
+        // The platform TTS service can only speak aloud; it has no audio to hand back.
+        if (request.OutputMode != TextToSpeechOutputMode.SpeakNow)
+        {
+            throw new NotSupportedException("The system TTS service can only speak immediately; it cannot render audio output.");
+        }
+
         var voiceId = request.VoiceId;
         // An explicit VoiceId wins. The language lookup runs only without one, and a null id
         // leaves voice choice to the platform default.
@@ -45,11 +51,10 @@ public sealed class TtsServiceTextToSpeechRenderer : ITextToSpeechRenderer
             Math.Clamp(request.Pitch, 0.0, 2.0));
 
         await _ttsService.SpeakAsync(request.Text, options).ConfigureAwait(false);
-        // WasPlayed follows OutputMode only, since SpeakAsync runs in every mode.
         return new TextToSpeechResult(
             ProviderId,
             IsLocal: true,
-            WasPlayed: request.OutputMode == TextToSpeechOutputMode.SpeakNow,
+            WasPlayed: true,
             VoiceId: options.VoiceId);
     }
 

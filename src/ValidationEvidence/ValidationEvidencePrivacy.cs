@@ -92,7 +92,7 @@ internal static partial class ValidationEvidencePrivacy
         var text = SanitizeFreeText(value, MaxTraceValueLength);
         if (text is null) return null;
         // Keeps the key name but drops the separator and value, e.g. "token=abc" becomes
-        // "token<redacted>".
+        // "token<redacted>"; a "Bearer" scheme is taken with the value that follows it.
         text = CredentialPattern().Replace(text, "$1<redacted>");
         text = BearerPattern().Replace(text, "Bearer <redacted>");
         text = EmailPattern().Replace(text, "<redacted-email>");
@@ -145,7 +145,7 @@ internal static partial class ValidationEvidencePrivacy
     private static partial Regex TokenPattern();
     [GeneratedRegex("(serial|serialnumber|hardwareid|hardwareuuid|deviceuuid|edid|credential|password|passwd|secret|token|authorization|cookie|usercontent|documentcontent)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ForbiddenFieldNamePattern();
-    [GeneratedRegex("(?i)(password|passwd|secret|token|api[_-]?key|authorization)\\s*[:=]\\s*([^,;\\s]+)", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("(?i)(password|passwd|secret|token|api[_-]?key|authorization)\\s*[:=]\\s*((?:Bearer\\s+)?[^,;\\s]+)", RegexOptions.CultureInvariant)]
     private static partial Regex CredentialPattern();
     [GeneratedRegex("(?i)Bearer\\s+[A-Za-z0-9._~+/-]+=*", RegexOptions.CultureInvariant)]
     private static partial Regex BearerPattern();

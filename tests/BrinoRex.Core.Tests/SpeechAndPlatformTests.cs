@@ -56,9 +56,10 @@ public class SpeechTests
                 return await Final.Task;
         }
 
+        // Like the platform service, a stop ends dictation with the transcript heard so far.
         public Task StopAsync()
         {
-            Final.TrySetCanceled();
+            Final.TrySetResult("hel");
             return Task.CompletedTask;
         }
     }
@@ -85,13 +86,13 @@ public class SpeechTests
         var renderer = new TtsServiceTextToSpeechRenderer(tts);
 
         var blank = await renderer.SynthesizeAsync(new TextToSpeechRequest(" ", "en-US"));
-        var file = await renderer.SynthesizeAsync(new TextToSpeechRequest("Hi", "en-US", VoiceId: "explicit", Rate: 0.1, Speed: 1, OutputMode: TextToSpeechOutputMode.AudioFile));
+        var explicitVoice = await renderer.SynthesizeAsync(new TextToSpeechRequest("Hi", "en-US", VoiceId: "explicit", Rate: 0.1, Speed: 1));
+        await Assert.ThrowsAsync<NotSupportedException>(() => renderer.SynthesizeAsync(new TextToSpeechRequest("Hi", OutputMode: TextToSpeechOutputMode.AudioFile)).AsTask());
         var noVoice = await renderer.SynthesizeAsync(new TextToSpeechRequest("Hi", "fr-FR"));
         await renderer.StopAsync();
 
         Assert.False(blank.WasPlayed);
-        Assert.False(file.WasPlayed);
-        Assert.Equal("explicit", file.VoiceId);
+        Assert.Equal("explicit", explicitVoice.VoiceId);
         Assert.Null(noVoice.VoiceId);
         Assert.Equal([new TtsOptions("explicit", 0.1, 1.0), new TtsOptions(null, 1.0, 1.0)], tts.Spoken.Select(spoken => spoken.Options));
         Assert.True(tts.Stopped);
@@ -141,18 +142,23 @@ public class SpeechTests
     }
 
     [Fact]
-    public async Task Stopping_the_recognizer_ends_the_results_and_completes_with_null()
+    public async Task Stopping_the_recognizer_emits_the_final_transcript_and_caller_cancellation_completes_with_null()
     {
         var dictation = new FakeDictationService();
         var session = await new DictationStreamingSpeechRecognizer(dictation).StartAsync();
 
         await session.StopAsync();
 
-        Assert.Null(await session.Completion);
-        var count = 0;
-        await foreach (var _ in session.Results)
-            count++;
-        Assert.Equal(2, count);
+        Assert.Equal("hel", await session.Completion);
+        var results = new List<SpeechRecognitionResult>();
+        await foreach (var result in session.Results)
+            results.Add(result);
+        Assert.Equal(("hel", true), (results[^1].Text, results[^1].IsFinal));
+
+        using var cancel = new CancellationTokenSource();
+        var cancelled = await new DictationStreamingSpeechRecognizer(new FakeDictationService()).StartAsync(cancellationToken: cancel.Token);
+        cancel.Cancel();
+        Assert.Null(await cancelled.Completion);
     }
 }
 
@@ -207,7 +213,7 @@ public class EnvironmentDrivenProviderTests
 
         foreach (var provider in providers)
             Assert.Equal(BrinoRexPlatformAIStatus.Unsupported, (await StatusOf(provider)).Status);
-        Assert.Equal("desktop", (await StatusOf(providers[0])).ProviderId);
+        Assert.Equal("apple-personal-voice", (await StatusOf(providers[0])).ProviderId);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public class ValidationEvidencePrivacyTests
             new ValidationEvidenceDevice(" Apple ", null, "\t"),
             Trace:
             [
-                new("note", "token=abc, mail bob@example.com log=/home/bob/x.txt Bearer xyz.1"),
+                new("note", "token=abc, mail bob@example.com log=/home/bob/x.txt Bearer xyz.1 Authorization: Bearer abc.2"),
                 new("serialNumber", "C02X"),
                 new("passwordHint", "cat"),
                 new("ok", "secret", ValidationEvidenceFieldClassification.Sensitive),
@@ -26,7 +26,7 @@ public class ValidationEvidencePrivacyTests
             EvidenceId: "ev-1"));
 
         Assert.Equal("note", envelope.Trace.Single().Name);
-        Assert.Equal("token<redacted>, mail <redacted-email> log=<redacted-path> Bearer <redacted>", envelope.Trace.Single().Value);
+        Assert.Equal("token<redacted>, mail <redacted-email> log=<redacted-path> Bearer <redacted> Authorization<redacted>", envelope.Trace.Single().Value);
         Assert.Equal(new ValidationEvidenceDevice("Apple", null, null), envelope.Device);
         Assert.Equal(("ev-1", "brinorex", "install-1", Now, Now), (envelope.EvidenceId, envelope.AppId, envelope.AnonymousInstallId, envelope.OccurredAtUtc, envelope.EnqueuedAtUtc));
         Assert.Matches("^[0-9a-f]{64}$", envelope.IdempotencyKey);

@@ -555,7 +555,12 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
                 await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { error = ex.Message }, JsonOptions);
                 context.Response.Close();
             }
-            catch { }
+            catch
+            {
+                // The error response could not be sent (headers already went out, or the client
+                // left), so the connection is dropped.
+                context.Response.Abort();
+            }
         }
     }
 }

@@ -1,7 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
+#if IOS || MACCATALYST
 using UIKit;
+#endif
 
 namespace BrinoRex.Core.Services.Diagnostics;
 
@@ -84,6 +86,7 @@ public sealed class MauiClipboardReadRealSystemCapabilityProvider : ISystemCapab
     /// </summary>
     private static SystemCapabilityInvocationResult ReadImage()
     {
+#if IOS || MACCATALYST
         try
         {
             // Image reads go straight to UIPasteboard, so this path depends on UIKit rather than
@@ -122,6 +125,9 @@ public sealed class MauiClipboardReadRealSystemCapabilityProvider : ISystemCapab
         {
             return Failed($"clipboard image read failed: {ex.Message}", "system-capability-real-provider-failed");
         }
+#else
+        return Failed("clipboard image read needs UIKit, which only Apple targets have", "system-capability-unsupported");
+#endif
     }
 
     /// <summary>

@@ -46,14 +46,14 @@ public sealed class NotificationPresenterSystemCapabilityProvider : ISystemCapab
         var states = new List<BrinoRexNotificationPermissionState>();
         foreach (var presenter in presenters)
         {
-            // A presenter's own cancellation exception is caught below as Unknown. This check then
-            // throws before the next presenter is queried.
+            // A presenter's failure is caught below as Unknown, unless the caller cancelled. This
+            // check throws before the next presenter is queried.
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
                 states.Add(await presenter.GetPermissionStateAsync(cancellationToken).ConfigureAwait(false));
             }
-            catch
+            catch when (!cancellationToken.IsCancellationRequested)
             {
                 // A failing presenter counts as Unknown and does not stop the remaining
                 // presenters.

@@ -122,7 +122,7 @@ namespace BrinoRex.Core.Services
             }
         }
 
-        public void Speak(string text, string language = "en-US", int speed = 0)
+        public void Speak(string text, string language = "en-US", int speed = TtsSpeed.Normal)
         {
             if(_playingTcs != null)
             {
@@ -163,9 +163,9 @@ namespace BrinoRex.Core.Services
             // RateFactor 0.2 the rate is 0.6. Speed 1 halves it to 0.3, speed 2 gives 0.72, and
             // any other speed keeps 0.6.
             float rate = AVSpeechUtterance.DefaultSpeechRate * (float)(1.0 + options.RateFactor);
-            if (speed == 1)
+            if (speed == TtsSpeed.Slow)
                 rate = Math.Max(AVSpeechUtterance.MinimumSpeechRate, rate * 0.5f);
-            else if (speed == 2)
+            else if (speed == TtsSpeed.Fast)
                 rate = Math.Min(AVSpeechUtterance.MaximumSpeechRate, rate * 1.2f);
 
             rate = Math.Clamp(rate, AVSpeechUtterance.MinimumSpeechRate, AVSpeechUtterance.MaximumSpeechRate);
@@ -188,7 +188,7 @@ namespace BrinoRex.Core.Services
             }
         }
 
-        public async Task SpeakAsync(string text, string language = "en-US", int speed = 0)
+        public async Task SpeakAsync(string text, string language = "en-US", int speed = TtsSpeed.Normal)
         {
             if (_playingTcs != null)
             {

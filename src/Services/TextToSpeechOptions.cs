@@ -10,7 +10,7 @@ public sealed record TextToSpeechRequest(
     TtsVoiceGender PreferredGender = TtsVoiceGender.Unspecified,
     double Rate = 1.0,
     double Pitch = 1.0,
-    int Speed = 0,
+    int Speed = TtsSpeed.Normal,
     TextToSpeechOutputMode OutputMode = TextToSpeechOutputMode.SpeakNow);
 
 /// <summary>

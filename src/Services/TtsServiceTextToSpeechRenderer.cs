@@ -68,8 +68,8 @@ public sealed class TtsServiceTextToSpeechRenderer : ITextToSpeechRenderer
     {
         return speed switch
         {
-            1 => rate * 0.5,
-            2 => rate * 1.5,
+            TtsSpeed.Slow => rate * 0.5,
+            TtsSpeed.Fast => rate * 1.5,
             _ => rate,
         };
     }

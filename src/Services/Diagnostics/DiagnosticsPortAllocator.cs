@@ -18,7 +18,7 @@ internal static class DiagnosticsPortAllocator
         int randomFallbackCount = RandomFallbackCount)
     {
         // A null or 0 request means the sequential range starts at DefaultStartingPort.
-        if (requestedPort is < 0 or > 65535)
+        if (requestedPort is < 0 or > IPEndPoint.MaxPort)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(requestedPort),
@@ -51,7 +51,7 @@ internal static class DiagnosticsPortAllocator
         // The bound is inclusive, so 20 fallbacks after 61001 give 61001 through 61021. A request
         // of 65530 gives only 65530 through 65535.
         var maxSequentialPort = Math.Min(
-            65535,
+            IPEndPoint.MaxPort,
             sequentialStart + sequentialFallbackCount);
         for (var candidatePort = sequentialStart;
             candidatePort <= maxSequentialPort;

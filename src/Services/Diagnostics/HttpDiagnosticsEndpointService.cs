@@ -243,8 +243,8 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
             }
             else if (context.Request.HttpMethod == "POST" && path.Equals("/api/diag/assistant/submit", StringComparison.OrdinalIgnoreCase))
             {
-                var requestBody = await ReadJsonBodyAsync<DiagnosticsAssistantSubmitRequest>(context.Request).ConfigureAwait(false);
-                var request = requestBody ?? new DiagnosticsAssistantSubmitRequest(RequireRuntimeAttestation: true);
+                var request = await ReadJsonBodyAsync<DiagnosticsAssistantSubmitRequest>(context.Request).ConfigureAwait(false)
+                              ?? new DiagnosticsAssistantSubmitRequest(RequireRuntimeAttestation: true);
                 DiagnosticsAssistantSubmitResult result;
                 try
                 {
@@ -542,7 +542,7 @@ public partial class HttpDiagnosticsEndpointService : IDiagnosticsEndpointServic
             else
             {
                 context.Response.StatusCode = 404;
-                await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { error = "Not found", path = path }, JsonOptions);
+                await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { error = "Not found", path }, JsonOptions);
             }
 
             context.Response.Close();

@@ -79,8 +79,6 @@ public class ScenarioRunnerService : IScenarioRunnerService
 
             if (!success)
                 break;
-
-            error = null;
         }
 
         sw.Stop();

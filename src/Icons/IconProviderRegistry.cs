@@ -264,7 +264,7 @@ public sealed class IconProviderRegistry : IIconProviderRegistry {
 			],
 			AllowsUnknownIcons = false,
 
-			// DYNAMIC GENERATION: Build the icon catalog from the FontAwesome definitions
+			// Build the icon catalog from the FontAwesome definitions
 			Icons = FontAwesomeIconCatalog.CreateDefinitions(),
 
 			Aliases = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase) {
@@ -306,7 +306,7 @@ public sealed class IconProviderRegistry : IIconProviderRegistry {
 				}
 			],
 
-			// DYNAMIC GENERATION: Build the icon catalog from the Bootstrap definitions
+			// Build the icon catalog from the Bootstrap definitions
 			Icons = BootstrapIconCatalog.CreateDefinitions(),
 
 			Aliases = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase) {
@@ -355,7 +355,7 @@ public sealed class IconProviderRegistry : IIconProviderRegistry {
 				}
 			],
 
-			// DYNAMIC GENERATION: Build the icon catalog from the Lucide definitions
+			// Build the icon catalog from the Lucide definitions
 			Icons = LucideIconCatalog.CreateDefinitions(),
 
 			Aliases = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase) {

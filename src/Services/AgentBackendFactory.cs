@@ -142,9 +142,8 @@ public sealed class AgentBackendFactory(
     /// <param name="dispatcher">
     /// Optional BrinoRex tool-facade backend stamped onto the <see cref="BrinoRexStructuredCliHarnessContext"/>.
     /// Pass the same shared dispatcher instance the chat harness uses so the
-    /// structured-CLI host-command handshake (<c>brinorex_extension_request</c>
-    /// for now; more request kinds in follow-up phases) routes through one
-    /// coherent backend. Null falls back to the runner's self-built default
+    /// structured-CLI host-command handshake (<c>brinorex_extension_request</c>)
+    /// routes through one coherent backend. Null falls back to the runner's self-built default
     /// namespaces — preserved for single-harness dispatch before a shared
     /// dispatcher is available.
     /// </param>

@@ -3,7 +3,7 @@ using BrinoRex.AI.Abstractions;
 namespace BrinoRex.Core.Services;
 
 /// <summary>
-/// Availability spike for Apple Personal Voice.
+/// Availability provider for Apple Personal Voice.
 /// </summary>
 /// <remarks>
 /// This intentionally reports Personal Voice as consent/system-managed and user-initiated. BrinoRex must not
